@@ -74,13 +74,13 @@ namespace GTA
 
     public struct Model
     {
-        // The vehicle models that the CD image holds, and those loaded, by name.
+        // The CD image holds only vehicle models; both sets are kept by name.
         public static readonly HashSet<string> CdImage = new HashSet<string>();
         public static readonly HashSet<string> Loaded = new HashSet<string>();
         public readonly string Name;
         public Model(string name) { Name = name; }
         public bool IsInCdImage { get { return CdImage.Contains(Name); } }
-        public bool IsVehicle { get { return CdImage.Contains(Name); } }
+        public bool IsVehicle { get { return IsInCdImage; } }
         public bool IsLoaded { get { return Loaded.Contains(Name); } }
         public void Request() { if (IsInCdImage) Loaded.Add(Name); }
         public void MarkAsNoLongerNeeded() { Loaded.Remove(Name); }
