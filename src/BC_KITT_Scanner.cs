@@ -142,10 +142,10 @@ public sealed class BC_KITT_Scanner : Script
         {
             if (car == null || !car.Exists()) continue;
             // Front surfaces are drawn only while door 4's open ratio is below .04.
-            bool minimized = Function.Call<float>(Hash.GET_VEHICLE_DOOR_ANGLE_RATIO, car.Handle, 4) < .04f;
+            bool doorClosed = Function.Call<float>(Hash.GET_VEHICLE_DOOR_ANGLE_RATIO, car.Handle, 4) < .04f;
             foreach (Surface surface in surfaces)
             {
-                if (surface.Front && !minimized) continue;
+                if (surface.Front && !doorClosed) continue;
                 for (int band = 0; band < 8; band++)
                 {
                     // Eight bands of .0225 cover start ± .09, so low never drops below 0 and high
