@@ -72,7 +72,7 @@ public sealed class BC_KITT_Scanner : Script
                     vertices[vertex] = new Vertex(new Vector3(Parse(data[c]), Parse(data[c + 1]), Parse(data[c + 2])), Parse(data[c + 3]));
                 }
                 // A surface counts as front when its mean U is below .5.
-                surfaces.Add(new Surface { V = vertices, Front = (vertices[0].U + vertices[1].U + vertices[2].U) / 3f < .5f });
+                surfaces.Add(new Surface { Vertices = vertices, Front = (vertices[0].U + vertices[1].U + vertices[2].U) / 3f < .5f });
             }
             Log(DateTime.UtcNow.ToString("o") + " revision=1.0.1 Loaded " + surfaces.Count + " scanner triangles. F7 spawn, Ctrl+F7 scanner toggle.");
         }
@@ -155,7 +155,7 @@ public sealed class BC_KITT_Scanner : Script
                     float off = surface.Front ? 0f : .5f;
                     // Band limits are halved and offset, so front surfaces use U 0 to .5 and the
                     // others use U .5 to 1.
-                    List<Vertex> points = Clip(new List<Vertex>(surface.V), off + low * .5f, true);
+                    List<Vertex> points = Clip(new List<Vertex>(surface.Vertices), off + low * .5f, true);
                     points = Clip(points, off + high * .5f, false);
                     if (points.Count < 3) continue;
                     // The intensities are symmetric, so the brightest bands sit at the centre of
@@ -175,7 +175,7 @@ public sealed class BC_KITT_Scanner : Script
         public Vertex(Vector3 p, float u) { P = p; U = u; }
         public static Vertex Lerp(Vertex a, Vertex b, float t) { return new Vertex(a.P + (b.P - a.P) * t, a.U + (b.U - a.U) * t); }
     }
-    private sealed class Surface { public Vertex[] V; public bool Front; }
+    private sealed class Surface { public Vertex[] Vertices; public bool Front; }
     /// <summary>
     /// Keeps the part of a polygon on one side of a U threshold. With greater set, U &gt;= edge is
     /// kept.
