@@ -152,11 +152,11 @@ public sealed class BC_KITT_Scanner : Script
                     // never exceeds 1.
                     float low = start - .09f + band * .0225f;
                     float high = low + .0225f;
-                    float off = surface.Front ? 0f : .5f;
+                    float offset = surface.Front ? 0f : .5f;
                     // Band limits are halved and offset, so front surfaces use U 0 to .5 and the
                     // others use U .5 to 1.
-                    List<Vertex> points = Clip(new List<Vertex>(surface.Vertices), off + low * .5f, true);
-                    points = Clip(points, off + high * .5f, false);
+                    List<Vertex> points = Clip(new List<Vertex>(surface.Vertices), offset + low * .5f, true);
+                    points = Clip(points, offset + high * .5f, false);
                     if (points.Count < 3) continue;
                     // The intensities are symmetric, so the brightest bands sit at the centre of
                     // the sweep.
